@@ -146,7 +146,7 @@ public static class InstallCore {
    string file=Child(root,parts[1]);
    // Only files whose current hash matches the recorded one are removed. Edited files and
    // client.properties stay.
-   if(File.Exists(file)&&Hash(file)==parts[0]&&!parts[1].Equals("app\\client.properties",StringComparison.OrdinalIgnoreCase)) removable.Add(file);
+   if(File.Exists(file)&&Hash(file)==parts[0]&&!parts[1].Equals(Path.Combine("app","client.properties"),StringComparison.OrdinalIgnoreCase)) removable.Add(file);
   }
   foreach(string file in removable) File.Delete(file);
   File.Delete(ledger); File.Delete(Path.Combine(root,"installation.id"));

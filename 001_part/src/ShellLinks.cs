@@ -10,12 +10,12 @@ public static class ShellLinks {
  public static void Create(string path,string target) {
   Directory.CreateDirectory(Path.GetDirectoryName(path));
   // CreateShortcut opens or prepares a .lnk in memory. Nothing is written until Save.
-  var type=Type.GetTypeFromProgID("WScript.Shell"); object shell=Activator.CreateInstance(type), link=null;
+  var type=Type.GetType("WScript.Shell")??Type.GetTypeFromProgID("WScript.Shell"); object shell=Activator.CreateInstance(type), link=null;
   try {
    link=type.InvokeMember("CreateShortcut",System.Reflection.BindingFlags.InvokeMethod,null,shell,new object[]{path});
    Set(link,"TargetPath",target); Set(link,"WorkingDirectory",Path.GetDirectoryName(target)); Set(link,"IconLocation",target+",0");
    link.GetType().InvokeMember("Save",System.Reflection.BindingFlags.InvokeMethod,null,link,null);
-  } finally { if(link!=null) Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); }
+  } finally { if(link!=null&&Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link); if(Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell); }
  }
  /// <summary>
  /// The machine flag selects the all-users folders, otherwise those of the current user.
@@ -33,10 +33,10 @@ public static class ShellLinks {
  /// </summary>
  public static void RemoveIfOwned(string path,string root) {
   if(!File.Exists(path)) return;
-  var type=Type.GetTypeFromProgID("WScript.Shell"); object shell=Activator.CreateInstance(type), link=null;
+  var type=Type.GetType("WScript.Shell")??Type.GetTypeFromProgID("WScript.Shell"); object shell=Activator.CreateInstance(type), link=null;
   // CreateShortcut on an existing file loads it, which exposes its current TargetPath.
   try { link=type.InvokeMember("CreateShortcut",System.Reflection.BindingFlags.InvokeMethod,null,shell,new object[]{path}); string target=(string)link.GetType().InvokeMember("TargetPath",System.Reflection.BindingFlags.GetProperty,null,link,null); if(InstallCore.Under(root,target)) File.Delete(path); }
-  finally { if(link!=null) Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); }
+  finally { if(link!=null&&Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link); if(Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell); }
  }
  public static void Remove(string root,bool machine) {
   RemoveIfOwned(Desktop(machine),root);

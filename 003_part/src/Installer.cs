@@ -109,7 +109,7 @@ internal class Installer : Form
             }
             else if (installed)
             {
-                Process.Start(Path.Combine(destination.Text, "BelroNia & Sorcery.exe"));
+                Process.Start(Path.Combine(destination.Text, "TitanSwords & Sorcery.exe"));
                 Close();
             }
             else
@@ -121,6 +121,7 @@ internal class Installer : Form
 
         var footer = new Label();
         footer.Text = "© 2026 Example Games Ltd · BelroNia & Sorcery™";
+        footer.UseMnemonic = false;
         footer.Bounds = new Rectangle(35, 544, 570, 20);
         footer.TextAlign = ContentAlignment.MiddleCenter;
         footer.BackColor = Color.FromArgb(16, 15, 21);
@@ -249,7 +250,7 @@ internal class Installer : Form
     {
         VerifyResources();
         Extract(target);
-        CopyResource("nativeLauncher", Path.Combine(target, "BelroNia & Sorcery.exe"));
+        CopyResource("nativeLauncher", Path.Combine(target, "TitanSwords & Sorcery.exe"));
         CopyResource("uninstaller", Path.Combine(target, "Uninstall.exe"));
     }
 
@@ -317,7 +318,7 @@ internal class Installer : Form
             // BitConverter gives "AB-01"; removing dashes and lowering gives "ab01". Expected
             // hashes must be in this lowercase form.
             string actual = BitConverter.ToString(digest.ComputeHash(client)).Replace("-", "").ToLowerInvariant();
-            if (actual != "80ccbf81b05cc2416ba974e62af6d391c3e709c2d4c622fcfe5e8bb2aa534751") throw new IOException("Bundled client integrity check failed.");
+            if (actual != "f85373490609ab5994de2b591154076acecfa0f8434faffaad3cbb0f9bd78bee") throw new IOException("Bundled client integrity check failed.");
         }
         using (var client = Resource("client"))
         using (var archive = new ZipArchive(client, ZipArchiveMode.Read))
@@ -348,7 +349,7 @@ internal class Installer : Form
         CopyResource("launcher", Path.Combine(app, "launcher.jar"));
         // ready.txt holds the same client hash that is checked above and in VerifyResources. All
         // three must change together.
-        File.WriteAllText(Path.Combine(version, "ready.txt"), "80ccbf81b05cc2416ba974e62af6d391c3e709c2d4c622fcfe5e8bb2aa534751");
+        File.WriteAllText(Path.Combine(version, "ready.txt"), "f85373490609ab5994de2b591154076acecfa0f8434faffaad3cbb0f9bd78bee");
         File.WriteAllText(Path.Combine(app, "current.txt"), "238");
         File.WriteAllText(Path.Combine(target, "READ-ME.txt"), "BelroNia & Sorcery — Automatic updates remain enabled. https://game.example/");
     }
@@ -363,61 +364,61 @@ internal class Installer : Form
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "5e72a3127cafcacfe9622412b0f487b87b5818d0329b85a4a58a0d85e95bd8e9") throw new IOException("Installer is damaged: payload. Download a fresh copy.");
+            if (actual != "c80940639965905cc6e836f9adcfef41d6052284b989013024fcb5cd54b8f927") throw new IOException("Installer is damaged: payload. Download a fresh copy.");
         }
         using (var resource = Resource("client"))
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "80ccbf81b05cc2416ba974e62af6d391c3e709c2d4c622fcfe5e8bb2aa534751") throw new IOException("Installer is damaged: client. Download a fresh copy.");
+            if (actual != "f85373490609ab5994de2b591154076acecfa0f8434faffaad3cbb0f9bd78bee") throw new IOException("Installer is damaged: client. Download a fresh copy.");
         }
         using (var resource = Resource("manifest"))
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "54866f563251281d5af58cf2f678b840c317f92e449bc33578d685f8fa3b6fb6") throw new IOException("Installer is damaged: manifest. Download a fresh copy.");
+            if (actual != "6a758ae4c1fdb3b81ee772d6defc0b536e0a0524af30d3689faa0098498bdddb") throw new IOException("Installer is damaged: manifest. Download a fresh copy.");
         }
         using (var resource = Resource("signature"))
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "e0e09f92385e2746779379948e18cc7a9fb126ba265bbaab0545dbf8455f8b1e") throw new IOException("Installer is damaged: signature. Download a fresh copy.");
+            if (actual != "027618f152883d1681b2ea2d769909857777233a0afe1d040cc4309c595269f1") throw new IOException("Installer is damaged: signature. Download a fresh copy.");
         }
         using (var resource = Resource("launcher"))
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "66e1eb76b4a6e01d624895aff18af6ac60bdf3554edba5a0cb31e684643751cf") throw new IOException("Installer is damaged: launcher. Download a fresh copy.");
+            if (actual != "3c20edff6d40546848b03c18af6283303661c24ada14ca5337b8375ad19e6bf8") throw new IOException("Installer is damaged: launcher. Download a fresh copy.");
         }
         using (var resource = Resource("icon"))
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "255389c10ce1426f13090f55b795d5341ab1b68f31469ab63491ab6acd2314d7") throw new IOException("Installer is damaged: icon. Download a fresh copy.");
+            if (actual != "e692319f1a99e0998dfb7d809f86eb857b88907b3eb4d0b4ae30edeb6de73edd") throw new IOException("Installer is damaged: icon. Download a fresh copy.");
         }
         using (var resource = Resource("background"))
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "46b656f6336751e91db32564a7be4b8721cee9c32fa9111359240a54ca900d62") throw new IOException("Installer is damaged: background. Download a fresh copy.");
+            if (actual != "9c82bf8b906dca9f446f58abd59fe32f96b97dda127a2dd77caa77867a7321b2") throw new IOException("Installer is damaged: background. Download a fresh copy.");
         }
         using (var resource = Resource("logo"))
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "f1a63e5917a3216621ef21d2fd1e69103f54d2532734d9f34a2be7e7a5e6ed61") throw new IOException("Installer is damaged: logo. Download a fresh copy.");
+            if (actual != "1a4ed525ddc358de9f0a3fc455decf114b024ce47f14f423383d2fafdc7d5002") throw new IOException("Installer is damaged: logo. Download a fresh copy.");
         }
         using (var resource = Resource("nativeLauncher"))
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "d181fd6611babe15aff79dcb27ec7b4b878cdbeed789296f0a8082eabf2bc12e") throw new IOException("Installer is damaged: nativeLauncher. Download a fresh copy.");
+            if (actual != "a71e50794aaf977b63870a345d9933c013d5762f462f7188df49d7b9e355f5fc") throw new IOException("Installer is damaged: nativeLauncher. Download a fresh copy.");
         }
         using (var resource = Resource("uninstaller"))
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "a7e930f2d91770d5b933041ee482e21f0cc94ade587052945427eb696dfc6e8a") throw new IOException("Installer is damaged: uninstaller. Download a fresh copy.");
+            if (actual != "d73c6aed2e354f656afb32a2f6d9055eadc59d7eb23954a690d3e85ddb88a7c6") throw new IOException("Installer is damaged: uninstaller. Download a fresh copy.");
         }
     }
 

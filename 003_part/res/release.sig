@@ -1,0 +1,1 @@
+placeholder: the signature of release.properties
