@@ -1,5 +1,5 @@
 // Stand-in for the bundled Java runtime's javaw.exe, a host this project can't hold. The payload
-// (003_part/res/payload.zip) carries its build as runtime/bin/javaw.exe. It prints the class it was
+// (Setup/res/payload.zip) carries its build as runtime/bin/javaw.exe. It prints the class it was
 // asked to run, from which class path and folder, and exits non-zero when the class-path file is
 // not in its working directory.
 using System;
