@@ -43,10 +43,10 @@ public static class InstallCore {
  public static void Empty(string root) { if(!Directory.Exists(root))return; Safe(root); foreach(string d in Directory.GetDirectories(root)){Safe(d);Empty(d);} if(!Directory.EnumerateFileSystemEntries(root).Any())Directory.Delete(root); }
  public static void Space(string target,long required,long? freeOverride=null) { long free=freeOverride??new DriveInfo(Path.GetPathRoot(Canon(target))).AvailableFreeSpace;if(free<required)throw new IOException("Not enough free disk space. Required: "+(required/1048576)+" MB."); }
  public static bool Recognized(string root) {
-  var legacyLauncher=Files(root).ToArray();
+  var files=Files(root).ToArray();
   // Uninstall keeps app\client.properties, so a folder holding only that file is accepted for
   // reinstall.
-  if(legacyLauncher.Length==1 && legacyLauncher[0].Equals(Path.Combine(root,"app","client.properties"),StringComparison.OrdinalIgnoreCase))return true;
+  if(files.Length==1 && files[0].Equals(Path.Combine(root,"app","client.properties"),StringComparison.OrdinalIgnoreCase))return true;
   return File.Exists(Path.Combine(root,"installation.id")) || (File.Exists(Path.Combine(root,"TitanSwords & Sorcery.exe"))&&File.Exists(Path.Combine(root,"app/launcher.jar"))&&File.Exists(Path.Combine(root,"app/update-public.der")));
  }
  /// <summary>

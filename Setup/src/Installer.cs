@@ -254,7 +254,7 @@ internal class Installer : Form
         CopyResource("uninstaller", Path.Combine(target, "Uninstall.exe"));
     }
 
-    static void ExtractLegacy(string target)
+    static void ExtractPayload(string target)
     {
         Directory.CreateDirectory(target);
         using (var payload = Resource("payload"))
@@ -307,7 +307,7 @@ internal class Installer : Form
 
     static void Extract(string target)
     {
-        ExtractLegacy(target);
+        ExtractPayload(target);
         string app = Path.Combine(target, "app");
         // "238" must match the value written to current.txt below.
         string version = Path.Combine(app, "versions", "238");
@@ -327,7 +327,7 @@ internal class Installer : Form
             {
                 string path = Path.GetFullPath(Path.Combine(version, entry.FullName));
                 // The version path is built by Path.Combine without a trailing separator, so
-                // appending one gives the same prefix test as in ExtractLegacy.
+                // appending one gives the same prefix test as in ExtractPayload.
                 if (!path.StartsWith(version + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Invalid client path");
                 if (entry.FullName.EndsWith("/"))
                 {
