@@ -212,7 +212,7 @@ internal class Installer : Form
             // controls. Registration and shortcuts run back on the UI thread after the await.
             await System.Threading.Tasks.Task.Run(delegate
             {
-                InstallCore.Install(target, new Action<string>(ExtractChecked), 496194436L, null);
+                InstallCore.Install(target, ExtractChecked, 496194436L, null);
             });
             machine = InstallCore.Machine(target);
             InstallCore.Register(target, machine);
@@ -418,7 +418,7 @@ internal class Installer : Form
         using (var digest = SHA256.Create())
         {
             string actual = BitConverter.ToString(digest.ComputeHash(resource)).Replace("-", "").ToLowerInvariant();
-            if (actual != "d73c6aed2e354f656afb32a2f6d9055eadc59d7eb23954a690d3e85ddb88a7c6") throw new IOException("Installer is damaged: uninstaller. Download a fresh copy.");
+            if (actual != "aad296b461efe6022fb68241f54e45f32451cd2613bee2ade4d23968716d63ee") throw new IOException("Installer is damaged: uninstaller. Download a fresh copy.");
         }
     }
 
