@@ -47,7 +47,7 @@ public static class InstallCore {
   // Uninstall keeps app\client.properties, so a folder holding only that file is accepted for
   // reinstall.
   if(files.Length==1 && files[0].Equals(Path.Combine(root,"app","client.properties"),StringComparison.OrdinalIgnoreCase))return true;
-  return File.Exists(Path.Combine(root,"installation.id")) || (File.Exists(Path.Combine(root,"TitanSwords & Sorcery.exe"))&&File.Exists(Path.Combine(root,"app/launcher.jar"))&&File.Exists(Path.Combine(root,"app/update-public.der")));
+  return File.Exists(Path.Combine(root,"installation.id")) || (File.Exists(Path.Combine(root,Product+".exe"))&&File.Exists(Path.Combine(root,"app/launcher.jar"))&&File.Exists(Path.Combine(root,"app/update-public.der")));
  }
  /// <summary>
  /// A leftover rollback means a previous swap stopped partway. With no target the old install is
@@ -104,7 +104,7 @@ public static class InstallCore {
  public static string RegPath(string root){return @"Software\Microsoft\Windows\CurrentVersion\Uninstall\TitanSwords-"+Id(root);}
  public static void Register(string root,bool machine) {
   using(var k=(machine?Registry.LocalMachine:Registry.CurrentUser).CreateSubKey(RegPath(root))){
-   k.SetValue("DisplayName",Product);k.SetValue("Publisher",Publisher);k.SetValue("DisplayVersion","1.206.1");k.SetValue("InstallLocation",root);k.SetValue("DisplayIcon",Path.Combine(root,"TitanSwords & Sorcery.exe"));k.SetValue("URLInfoAbout","https://game.example/");k.SetValue("UninstallString","\""+Path.Combine(root,"Uninstall.exe")+"\"");k.SetValue("NoModify",1,RegistryValueKind.DWord);k.SetValue("NoRepair",1,RegistryValueKind.DWord);
+   k.SetValue("DisplayName",Product);k.SetValue("Publisher",Publisher);k.SetValue("DisplayVersion","1.206.1");k.SetValue("InstallLocation",root);k.SetValue("DisplayIcon",Path.Combine(root,Product+".exe"));k.SetValue("URLInfoAbout","https://game.example/");k.SetValue("UninstallString","\""+Path.Combine(root,"Uninstall.exe")+"\"");k.SetValue("NoModify",1,RegistryValueKind.DWord);k.SetValue("NoRepair",1,RegistryValueKind.DWord);
   }
  }
  /// <summary>
@@ -119,7 +119,7 @@ public static class InstallCore {
   foreach(string line in File.ReadAllLines(ownership)) { string[] part=line.Split('\t');if(part.Length!=2 || part[0].Length!=64)throw new IOException("Invalid ownership record");string path=Child(root,part[1]);if(File.Exists(path)&&Hash(path)==part[0]&&!part[1].Equals("app\\client.properties",StringComparison.OrdinalIgnoreCase))owned.Add(path); }
   foreach(string f in owned)File.Delete(f);File.Delete(ownership);File.Delete(Path.Combine(root,"installation.id"));Empty(root);
  }
- public static string DataRoot() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TitanSwords & Sorcery Data"); }
+ public static string DataRoot() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),Product+" Data"); }
  public static void RemoveData(string root) {
   // Acts only on the standard data folder carrying the marker file; any other path returns without
   // deleting.

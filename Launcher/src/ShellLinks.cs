@@ -16,12 +16,12 @@ public static class ShellLinks {
    link.GetType().InvokeMember("Save",System.Reflection.BindingFlags.InvokeMethod,null,link,null);
   } finally {if(link!=null&&Marshal.IsComObject(link))Marshal.FinalReleaseComObject(link);if(Marshal.IsComObject(shell))Marshal.FinalReleaseComObject(shell);}
  }
- public static string Menu(bool machine){return Path.Combine(Environment.GetFolderPath(machine?Environment.SpecialFolder.CommonPrograms:Environment.SpecialFolder.Programs),"TitanSwords & Sorcery");}
- public static string Desktop(bool machine){return Path.Combine(Environment.GetFolderPath(machine?Environment.SpecialFolder.CommonDesktopDirectory:Environment.SpecialFolder.DesktopDirectory),"TitanSwords & Sorcery.lnk");}
+ public static string Menu(bool machine){return Path.Combine(Environment.GetFolderPath(machine?Environment.SpecialFolder.CommonPrograms:Environment.SpecialFolder.Programs),InstallCore.Product);}
+ public static string Desktop(bool machine){return Path.Combine(Environment.GetFolderPath(machine?Environment.SpecialFolder.CommonDesktopDirectory:Environment.SpecialFolder.DesktopDirectory),InstallCore.Product+".lnk");}
  public static void Install(string root,bool machine,bool desktop) {
-  Create(Path.Combine(Menu(machine),"TitanSwords & Sorcery.lnk"),Path.Combine(root,"TitanSwords & Sorcery.exe"));
+  Create(Path.Combine(Menu(machine),InstallCore.Product+".lnk"),Path.Combine(root,InstallCore.Product+".exe"));
   Create(Path.Combine(Menu(machine),"Uninstall.lnk"),Path.Combine(root,"Uninstall.exe"));
-  if(desktop)Create(Desktop(machine),Path.Combine(root,"TitanSwords & Sorcery.exe"));
+  if(desktop)Create(Desktop(machine),Path.Combine(root,InstallCore.Product+".exe"));
  }
  public static void RemoveIfOwned(string path,string root) {
   if(!File.Exists(path))return;
@@ -34,5 +34,5 @@ public static class ShellLinks {
  /// <summary>
  /// The Start menu folder is removed only once it is empty.
  /// </summary>
- public static void Remove(string root,bool machine){RemoveIfOwned(Desktop(machine),root);RemoveIfOwned(Path.Combine(Menu(machine),"TitanSwords & Sorcery.lnk"),root);RemoveIfOwned(Path.Combine(Menu(machine),"Uninstall.lnk"),root);InstallCore.Empty(Menu(machine));}
+ public static void Remove(string root,bool machine){RemoveIfOwned(Desktop(machine),root);RemoveIfOwned(Path.Combine(Menu(machine),InstallCore.Product+".lnk"),root);RemoveIfOwned(Path.Combine(Menu(machine),"Uninstall.lnk"),root);InstallCore.Empty(Menu(machine));}
 }

@@ -109,7 +109,7 @@ internal class Installer : Form
             }
             else if (installed)
             {
-                Process.Start(Path.Combine(destination.Text, "TitanSwords & Sorcery.exe"));
+                Process.Start(Path.Combine(destination.Text, InstallCore.Product + ".exe"));
                 Close();
             }
             else
@@ -250,7 +250,7 @@ internal class Installer : Form
     {
         VerifyResources();
         Extract(target);
-        CopyResource("nativeLauncher", Path.Combine(target, "TitanSwords & Sorcery.exe"));
+        CopyResource("nativeLauncher", Path.Combine(target, InstallCore.Product + ".exe"));
         CopyResource("uninstaller", Path.Combine(target, "Uninstall.exe"));
     }
 
